@@ -86,7 +86,7 @@ namespace AvalonLauncher
                 // which finally sets to null.
                 string selected=install;CancellationToken token=cancellation.Token;
                 string version=await Task.Run(()=>{
-                    updater=new Updater(selected,Program.PublicKey(),new HttpsRepository("https://avalon-updates.example/updates/"),Report,GameRunning);
+                    updater=new Updater(selected,Program.PublicKey(),new HttpsRepository(Environment.GetEnvironmentVariable("AVALON_UPDATES")??"https://avalon-updates.example/updates/"),Report,GameRunning);
                     var plan=updater.Prepare(token);updater.Apply(plan,token);return plan.release.version;
                 });
                 ready=true;status.Text="Bereit für Avalon.";details.Text="Version "+version+" · Alle Spieldateien geprüft";
