@@ -67,20 +67,21 @@ public class LauncherTests
             Assert.Throws<InvalidDataException>(()=>repository.Get("release.json",10,default));Assert.Throws<IOException>(()=>repository.Get("missing",10,default));
         }
     }
-    [Fact] public void PlayInstallsTheReleaseThenStartsTheGame()
+    // One window for both: under Mono, await continues only on the first UI thread of a process.
+    [Fact] public void PlayInstallsAndStartsTheGameAndClosingWaitsForTheUpdate()
     {
-        string release,game=Folder(),data=Folder();
+        string release,game=Folder(),data=Folder(),own=Path.Combine(data,"DarkAgeOfAvalon"),arguments=Path.Combine(game,"arguments.txt");
+        Directory.CreateDirectory(own);File.WriteAllText(Path.Combine(own,"launcher-folder.txt"),game);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME",data);Environment.SetEnvironmentVariable("AVALON_UPDATES","http://127.0.0.1:47315/");
-        Directory.CreateDirectory(Path.Combine(data,"DarkAgeOfAvalon"));File.WriteAllText(Path.Combine(data,"DarkAgeOfAvalon","launcher-folder.txt"),game);
         using(Server(47315,out release))
         {
             var ui=new Thread(()=>{
-                var window=new LauncherWindow();var play=(Button)typeof(LauncherWindow).GetField("play",System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).GetValue(window);
-                var timer=new System.Windows.Forms.Timer{Interval=200,Enabled=true};
-                timer.Tick+=(_,__)=>{if(play.Text=="Installieren"||play.Text=="Spielen")play.PerformClick();if(File.Exists(Path.Combine(game,"arguments.txt")))window.Close();};
-                Application.Run(window);});
+                var w=new LauncherWindow();var timer=new System.Windows.Forms.Timer{Interval=200,Enabled=true};
+                Func<string,Button> b=n=>(Button)typeof(LauncherWindow).GetField(n,System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).GetValue(w);
+                timer.Tick+=(_,__)=>{if(!File.Exists(arguments)&&(b("play").Text=="Installieren"||b("play").Text=="Spielen"))b("play").PerformClick();else if(File.Exists(arguments)&&b("check").Enabled){b("check").PerformClick();w.Close();}};
+                Application.Run(w);});
             ui.SetApartmentState(ApartmentState.STA);ui.Start();Assert.True(ui.Join(60000));
-            Assert.Equal("203.0.113.6:7780 -fullscreen -UIProfile=RemotePlayer",File.ReadAllText(Path.Combine(game,"arguments.txt")));
         }
+        Assert.Equal("203.0.113.6:7780 -fullscreen -UIProfile=RemotePlayer",File.ReadAllText(arguments));Assert.Contains("OperationCanceled",File.ReadAllText(Path.Combine(own,"launcher.log")));
     }
 }
