@@ -21,8 +21,9 @@ namespace AvalonLauncher
             if(Path.IsPathRooted(relative)||!p.StartsWith(r,StringComparison.Ordinal))throw new InvalidDataException("Ungültiger Pfad im Release: "+relative);
             return p;
         }
-        public static string Hash(byte[] data){using(var h=SHA256.Create())return BitConverter.ToString(h.ComputeHash(data)).Replace("-","").ToLowerInvariant();}
-        public static string Hash(string file){using(var h=SHA256.Create())using(var s=File.OpenRead(file))return BitConverter.ToString(h.ComputeHash(s)).Replace("-","").ToLowerInvariant();}
+        public static string Hash(byte[] data){return Hash(new MemoryStream(data));}
+        public static string Hash(string file){using(var s=File.OpenRead(file))return Hash(s);}
+        static string Hash(Stream s){using(var h=SHA256.Create())return BitConverter.ToString(h.ComputeHash(s)).Replace("-","").ToLowerInvariant();}
     }
     public sealed class HttpsRepository : IRepository
     {

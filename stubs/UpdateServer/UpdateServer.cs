@@ -21,7 +21,7 @@ public sealed class UpdateServer : IDisposable
         foreach(var f in Directory.GetFiles(folder,"*",SearchOption.AllDirectories))
         {
             byte[] d=File.ReadAllBytes(f);var blocks=new List<string>();
-            for(int i=0;i<d.Length;i+=1048576){var b=new byte[Math.Min(1048576,d.Length-i)];Array.Copy(d,i,b,0,b.Length);blocks.Add(Hash(b));content["blocks/"+Hash(b)]=b;}
+            for(int i=0;i<d.Length;i+=1048576){var b=new byte[Math.Min(1048576,d.Length-i)];Array.Copy(d,i,b,0,b.Length);string h=Hash(b);blocks.Add(h);content["blocks/"+h]=b;}
             files.Add(new{path=f.Substring(folder.Length),size=d.Length,sha256=Hash(d),blocks});
         }
         var json=content["release.json"]=Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new{version,files}));
