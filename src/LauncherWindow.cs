@@ -114,7 +114,7 @@ namespace AvalonLauncher
                 if(GameRunning()){MessageBox.Show(this,"Das Spiel läuft bereits.");return;}
                 string exe=Data.Safe(install,"DarkAgeOfAvalon/Binaries/Win64/DarkAgeOfAvalon.exe");
                 var start=new ProcessStartInfo(exe,"203.0.113.6:7780 -fullscreen -UIProfile=RemotePlayer"){WorkingDirectory=install,UseShellExecute=false};
-                Process.Start(start);status.Text="Avalon wurde gestartet.";
+                Process.Start(start)?.Dispose();status.Text="Avalon wurde gestartet.";
             }
             catch(Exception e){MessageBox.Show(this,e.Message,"Spielstart nicht möglich",MessageBoxButtons.OK,MessageBoxIcon.Error);}
         }
