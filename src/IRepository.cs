@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 namespace AvalonLauncher
 {
     /// <summary>
