@@ -90,7 +90,7 @@ namespace AvalonLauncher
                     var plan=updater.Prepare(token);updater.Apply(plan,token);return plan.release.version;
                 });
                 ready=true;status.Text="Bereit für Avalon.";details.Text="Version "+version+" · Alle Spieldateien geprüft";
-                progress.Value=1000;play.Text="Spielen";
+                progress.Value=progress.Maximum;play.Text="Spielen";
             }
             catch(Exception e)
             {
